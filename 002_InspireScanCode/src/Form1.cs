@@ -80,7 +80,7 @@ namespace InspireScanCode
                             // Repeated states and errors are not logged again.
                             if (!loggedMessages.Contains(text))
                             {
-                                LogFileHelper.WriteLog(text);
+                                LogHelper.Log.Info(text);
                                 loggedMessages.Add(text);
                             }
                             // While ready, the wait is 5000 ms here plus 5000 ms in the finally
@@ -94,7 +94,7 @@ namespace InspireScanCode
                             text = GetResourceString(448);
                             if (!loggedMessages.Contains(text))
                             {
-                                LogFileHelper.WriteLog(text);
+                                LogHelper.Log.Info(text);
                                 loggedMessages.Add(text);
                             }
                             // While no device is found, the wait grows 100 ms per pass and stops
@@ -111,7 +111,7 @@ namespace InspireScanCode
                         text = GetResourceString(468);
                         if (!loggedMessages.Contains(text))
                         {
-                            LogFileHelper.WriteLog(text, ex);
+                            LogHelper.Log.Error(text, ex);
                             loggedMessages.Add(text);
                         }
                     }
@@ -177,7 +177,7 @@ namespace InspireScanCode
             // The scan is logged only when extracting and sending raised no exception.
             if (result)
             {
-                LogFileHelper.WriteLog(string.Concat(GetResourceString(6), text));
+                LogHelper.Log.Info(string.Concat(GetResourceString(6), text));
             }
             return true;
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Xml;
-using LogFileHelper;
+using LogHelper;
 
 namespace Welbeno
 {

@@ -2,7 +2,7 @@
 
 namespace Welbeno
 {
-    using LogFileHelper;
+    using LogHelper;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
