@@ -10,6 +10,14 @@ dotnet build All.slnx -nologo -v quiet
 export MONO_IOMAP=all
 case "${1:-}" in
   test)
+    # MqttAliBase's tests need an MQTT broker on 127.0.0.1:1883: start one unless one listens.
+    if ! (exec 3<>/dev/tcp/127.0.0.1/1883) 2>/dev/null; then
+      conf=$(mktemp)
+      printf 'listener 1883 127.0.0.1\nallow_anonymous true\n' > "$conf"
+      /usr/sbin/mosquitto -c "$conf" & broker=$!
+      trap 'kill $broker; rm -f "$conf"' EXIT
+      sleep 1
+    fi
     xvfb-run -a dotnet test tests/Tests.csproj --no-build
     ;;
   start)
