@@ -6,6 +6,8 @@
 #   ./build.sh example NAME     build, then run examples/NAME
 set -euo pipefail
 cd "$(dirname "$0")"
+mkdir -p stubs/bin
+gcc -shared -fPIC -O2 -o stubs/bin/user32.dll stubs/user32/user32.c
 dotnet build All.slnx -nologo -v quiet
 export MONO_IOMAP=all
 case "${1:-}" in
