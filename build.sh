@@ -8,6 +8,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p stubs/bin
 gcc -shared -fPIC -O2 -o stubs/bin/user32.dll stubs/user32/user32.c
+gcc -shared -fPIC -O2 -o stubs/bin/Dll_Camera.dll stubs/Dll_Camera/Dll_Camera.c -lX11 -lpthread
 dotnet build All.slnx -nologo -v quiet
 export MONO_IOMAP=all
 case "${1:-}" in
