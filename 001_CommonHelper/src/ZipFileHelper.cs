@@ -43,7 +43,7 @@ namespace CommonHelper
             Process p = new Process();
             ProcessStartInfo info = new ProcessStartInfo();
             info.FileName = file;
-            info.Arguments = $"a \"{pathzipFile}\"  \"{UnzipPath}\"  -r -s -ep";
+            info.Arguments = $"x \"{pathzipFile}\"  \"{UnzipPath}\"  -r -s -ep";
             // UseShellExecute must be false for output redirection to be allowed.
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
