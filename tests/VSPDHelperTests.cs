@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using CommonHelper;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Writes Mono's emulated registry (LocalMachine) and removes what it wrote.
+    /// </summary>
+    public class VSPDHelperTests
+    {
+        private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+        private const string PortPairs = @"SOFTWARE\Eltima\Virtual Serial Port Driver for Windows 6.0\PortPairs";
+
+        private static void SetDriverEntry(bool present)
+        {
+            Registry.LocalMachine.CreateSubKey(Uninstall + @"\Other").SetValue("DisplayName", "Other Program");
+            if (present)
+            {
+                Registry.LocalMachine.CreateSubKey(Uninstall + @"\VSPDTest").SetValue("DisplayName", "Virtual Serial Port VSPDDriver 6.9");
+            }
+            else
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(Uninstall + @"\VSPDTest", false);
+            }
+        }
+
+        [Fact]
+        public void InstalledVSPDLooksForTheDriverEntry()
+        {
+            SetDriverEntry(false);
+            Assert.False(new VSPDHelper().InstalledVSPD);
+            SetDriverEntry(true);
+            Assert.True(new VSPDHelper().InstalledVSPD);
+            SetDriverEntry(false);
+        }
+
+        [Fact]
+        public void GetVirtualPortListsPortPairs()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(PortPairs, false);
+            Assert.Empty(new VSPDHelper().GetVirtualPort);
+            Registry.LocalMachine.CreateSubKey(PortPairs + @"\COM1_COM2");
+            // Mono's registry keeps key names in lower case.
+            Assert.Equal(new[] { "COM1_COM2" }, new VSPDHelper().GetVirtualPort, StringComparer.OrdinalIgnoreCase);
+            Registry.LocalMachine.DeleteSubKeyTree(PortPairs, false);
+        }
+
+        private static bool Install(string installer)
+        {
+            var helper = new VSPDHelper();
+            bool? installed = null;
+            var done = new ManualResetEvent(false);
+            helper.InstallVSPDEvent += (sender, result) => { installed = result; done.Set(); };
+            helper.InstallVSPD(installer);
+            Assert.True(done.WaitOne(30000));
+            return installed.Value;
+        }
+
+        [Fact]
+        public void InstallVSPDRunsTheInstallerAndClosesItsMonitor()
+        {
+            string dir = WelbenoTests.NewTempDir();
+            string installer = Path.Combine(dir, "setup.sh");
+            File.WriteAllText(installer, "#!/bin/sh\necho \"$1\" > \"" + dir + "/args\"\ncp /bin/sleep \"" + dir + "/VSPDMonitor\"\n\"" + dir + "/VSPDMonitor\" 60 &\necho $! > \"" + dir + "/pid\"\n");
+            Process.Start("chmod", "+x " + installer).WaitForExit();
+
+            SetDriverEntry(true);
+            Assert.True(Install(installer));
+            Assert.False(File.Exists(Path.Combine(dir, "args")));
+
+            SetDriverEntry(false);
+            Assert.True(Install(installer));
+            Assert.Equal("/VERYSILENT", File.ReadAllText(Path.Combine(dir, "args")).Trim());
+            // Killed: gone, or a zombie that no one has reaped yet.
+            string stat = "/proc/" + File.ReadAllText(Path.Combine(dir, "pid")).Trim() + "/stat";
+            Assert.True(!File.Exists(stat) || File.ReadAllText(stat).Split(' ')[2] == "Z");
+        }
+    }
+}
