@@ -133,7 +133,7 @@ namespace Tests
             Assert.Equal(0x01020304, ((Packet)bytes.BytesToStruct(typeof(Packet))).Value);
         }
 
-        private static string ServeOnce(out HttpListener listener, Func<HttpListenerRequest, string> reply)
+        private static string Serve(out HttpListener listener, Func<HttpListenerRequest, string> reply)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -167,7 +167,7 @@ namespace Tests
         public void HttpTransferDataDownloadsAndPosts()
         {
             HttpListener listener;
-            string prefix = ServeOnce(out listener, request =>
+            string prefix = Serve(out listener, request =>
                 request.HttpMethod == "POST" ? "got:" + new StreamReader(request.InputStream).ReadToEnd() : "file " + request.Url.AbsolutePath);
             try
             {
