@@ -16,6 +16,8 @@ namespace Tests
     [Collection("Windows")]
     public class InspireScanCodeTests
     {
+        private static readonly string LogFile = Path.Combine(GlobalParams.GlobalMemory.AppStartPath, "log.txt");
+
         private static void Show(Form1 form, string code)
         {
             IntPtr text = Marshal.StringToHGlobalUni(code);
@@ -38,7 +40,7 @@ namespace Tests
                 Show(form, "1234567890abc#0");
                 Show(form, "  ");
                 Assert.Equal(new[] { "0-123456789012", "0-1234567890123#0", "0-1234567890abc#0" }, received);
-                Assert.Contains("#61234567890123#0", File.ReadAllText(LogHelper.Log.LogFile));
+                Assert.Contains("#61234567890123#0", File.ReadAllText(LogFile));
                 GC.KeepAlive(hook);
             }
         }
@@ -53,9 +55,9 @@ namespace Tests
         {
             string scanner = Path.Combine(WelbenoTests.NewTempDir(), "scanner.txt");
             Environment.SetEnvironmentVariable("ISP_SCANNER_FILE", scanner);
-            File.AppendAllText(LogHelper.Log.LogFile, "");
-            int logStart = File.ReadAllText(LogHelper.Log.LogFile).Length;
-            Func<string> newLog = () => File.ReadAllText(LogHelper.Log.LogFile).Substring(logStart);
+            File.AppendAllText(LogFile, "");
+            int logStart = File.ReadAllText(LogFile).Length;
+            Func<string> newLog = () => File.ReadAllText(LogFile).Substring(logStart);
             using (Form receiver = new Form())
             {
                 var received = new List<string>();

@@ -10,14 +10,6 @@ namespace LogHelper
     {
         private static readonly object fileLock = new object();
 
-        /// <summary>
-        /// 日志文件路径
-        /// </summary>
-        public static string LogFile
-        {
-            get { return Path.Combine(GlobalParams.GlobalMemory.AppStartPath, "log.txt"); }
-        }
-
         public static void Info(string message, Exception ex = null)
         {
             Write("INFO", message, ex);
@@ -40,7 +32,7 @@ namespace LogHelper
             {
                 lock (fileLock)
                 {
-                    File.AppendAllText(LogFile, line + Environment.NewLine);
+                    File.AppendAllText(Path.Combine(GlobalParams.GlobalMemory.AppStartPath, "log.txt"), line + Environment.NewLine);
                 }
             }
             catch
