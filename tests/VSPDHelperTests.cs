@@ -76,9 +76,9 @@ namespace Tests
             SetDriverEntry(false);
             Assert.True(Install(installer));
             Assert.Equal("/VERYSILENT", File.ReadAllText(Path.Combine(dir, "args")).Trim());
-            // Killed: gone, or a zombie that no one has reaped yet.
+            // Killed: gone, or a zombie that no one has reaped yet (SIGKILL lands asynchronously).
             string stat = "/proc/" + File.ReadAllText(Path.Combine(dir, "pid")).Trim() + "/stat";
-            Assert.True(!File.Exists(stat) || File.ReadAllText(stat).Split(' ')[2] == "Z");
+            MqttAliBaseTests.WaitFor(() => !File.Exists(stat) || File.ReadAllText(stat).Split(' ')[2] == "Z", 5000);
         }
     }
 }
