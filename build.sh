@@ -9,6 +9,7 @@ cd "$(dirname "$0")"
 mkdir -p stubs/bin
 gcc -shared -fPIC -O2 -o stubs/bin/user32.dll stubs/user32/user32.c
 gcc -shared -fPIC -O2 -o stubs/bin/Dll_Camera.dll stubs/Dll_Camera/Dll_Camera.c -lX11 -lpthread
+gcc -shared -fPIC -O2 -o stubs/bin/vspdctl.dll stubs/vspdctl/vspdctl.c
 dotnet build All.slnx -nologo -v quiet
 export MONO_IOMAP=all
 case "${1:-}" in

@@ -50,6 +50,28 @@ namespace Tests
             Registry.LocalMachine.DeleteSubKeyTree(PortPairs, false);
         }
 
+        [Fact]
+        public void DriverCallsWorkOnTheHeldPortsOnly()
+        {
+            string pairs = Path.Combine(WelbenoTests.NewTempDir(), "pairs.txt");
+            File.WriteAllText(pairs, "COM1 COM2\nCOM3 COM4\n");
+            Environment.SetEnvironmentVariable("VSPD_PAIRS_FILE", pairs);
+            var helper = new VSPDHelper();
+
+            Assert.True(helper.SetStrictBaudrate("COM1", true));
+            Assert.True(helper.SetBreak("com4", false));
+            Assert.True(helper.SetWiring("COM2", new Wiring { DTR = 1, OUT2 = 1 }));
+            Assert.False(helper.SetStrictBaudrate("COM9", true));
+            Assert.False(helper.SetBreak("COM9", true));
+            Assert.False(helper.SetWiring("COM9", new Wiring()));
+
+            Assert.True(helper.DeletePair("com2"));
+            Assert.Equal(new[] { "COM3 COM4" }, File.ReadAllLines(pairs));
+            Assert.False(helper.DeletePair("COM1"));
+            Assert.True(helper.DeleteAll());
+            Assert.Equal("", File.ReadAllText(pairs));
+        }
+
         private static bool Install(string installer)
         {
             var helper = new VSPDHelper();
