@@ -33,10 +33,14 @@ namespace Tests
             config.SetBool("on", true);
             config.SetDecimal("weight", 3m);
             config["text"] = "abc";
+            config["a/b"] = "nested";
 
             ConfigXml reloaded = ConfigXml.LoadFile(dir, "c.xml", "c.bak");
             Assert.Equal("scanner", reloaded["name"]);
             Assert.Equal(42, reloaded.GetInt("count"));
+            reloaded["count"] = "43";
+            Assert.Equal(43, reloaded.GetInt("count"));
+            Assert.Equal("nested", reloaded["a/b"]);
             Assert.True(reloaded.GetBool("on"));
             Assert.Equal(3m, reloaded.GetDecimal("weight"));
             Assert.Equal(7, reloaded.GetInt("text", 7));
@@ -119,9 +123,11 @@ namespace Tests
             Assert.False("1.2.3".CheckIPValidate());
             Assert.False("1.2.3.256".CheckIPValidate());
             Assert.False(" ".CheckIPValidate());
+            Assert.False("1.a.2.3".CheckIPValidate());
+            Assert.False("1..2.3.4".CheckIPValidate());
 
             Assert.Equal(Color.FromArgb(255, 0, 128), "255，0|128".ToColor());
-            Assert.Equal(Color.FromArgb(44, 255, 0), "300,-1,0".ToColor());
+            Assert.Null("300,-1,0".ToColor());
             Assert.Null("1,2".ToColor());
             Assert.Equal(new Point(1, 2), "1,2".ToPoint());
             Assert.Equal(Point.Empty, "1,2,3".ToPoint());
@@ -169,11 +175,11 @@ namespace Tests
             HttpListener listener;
             string prefix = Serve(out listener, request =>
                 request.HttpMethod == "POST" ? "got:" + new StreamReader(request.InputStream).ReadToEnd() : "file " + request.Url.AbsolutePath);
+            var http = new HttpTransferData();
+            string dir = NewTempDir();
+            string file = Path.Combine(dir, "sub", "a.txt");
             try
             {
-                var http = new HttpTransferData();
-                string dir = NewTempDir();
-                string file = Path.Combine(dir, "sub", "a.txt");
                 Assert.True(http.DownFile(prefix + "a", file));
                 Assert.Equal("file /a", File.ReadAllText(file));
 
@@ -192,6 +198,13 @@ namespace Tests
                 listener.Close();
             }
             Assert.Equal("", new HttpTransferData().HttpPostRaw(prefix + "post", "{}"));
+            Assert.False(http.DownFile(prefix + "a", file));
+            Assert.Equal("file /a", File.ReadAllText(file));
+            var failed = new ManualResetEvent(false);
+            Assert.True(http.DownFileAsync(prefix + "b", file, null, (ok, path, error) => failed.Set()));
+            Assert.True(failed.WaitOne(20000));
+            Assert.Equal("file /a", File.ReadAllText(file));
+            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(file)));
         }
     }
 }

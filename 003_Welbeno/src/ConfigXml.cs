@@ -50,7 +50,7 @@ namespace Welbeno
         private Dictionary<string, decimal> decimalValues;
         /// <summary>
         /// These locks are static, so they are shared by every instance, while the caches are per
-        /// instance.
+        /// instance. The typed methods also take stringLock, under which SetString drops typed values.
         /// </summary>
         private static readonly object stringLock = new object();
         private static readonly object boolLock = new object();
@@ -197,9 +197,11 @@ namespace Welbeno
             XmlNode node = GetXmlNode(key);
             if (node != null){ return node;}            //返回查询到的配置节点
 
-            node = xmlDocument.CreateElement(key);
-            // The new element is always appended directly under the root element.
-            xmlDocument.SelectSingleNode(rootName).AppendChild(node);
+            // A path key such as "a/b" gets its last name created under its parent path, which is
+            // found or created the same way; a plain key goes directly under the root element.
+            int slash = key.LastIndexOf('/');
+            node = xmlDocument.CreateElement(key.Substring(slash + 1));
+            (slash < 0 ? xmlDocument.SelectSingleNode(rootName) : GetOrCreateXmlNode(key.Substring(0, slash))).AppendChild(node);
             return node;                //返回创建的新配置节点
         }
 
@@ -266,6 +268,11 @@ namespace Welbeno
                 {
                     stringValues.Add(key, value);
                 }
+                // The typed values read from the old text are dropped, so the next typed read parses
+                // the new one.
+                intValues.Remove(key);
+                boolValues.Remove(key);
+                decimalValues.Remove(key);
                 // The XML node is updated before Save, because Save writes the whole document.
                 GetOrCreateXmlNode(key).InnerText = value;
 
@@ -283,7 +290,7 @@ namespace Welbeno
         /// <returns>配置项的int值</returns>
         public int GetInt(string key, int _default = 0)
         {
-            lock (intLock)
+            lock (intLock) lock (stringLock)
             {
                 if (intValues.ContainsKey(key))
                 {
@@ -311,7 +318,7 @@ namespace Welbeno
         /// <param name="value">配置项的int新值</param>
         public void SetInt(string key, int value)
         {
-            lock (intLock)
+            lock (intLock) lock (stringLock)
             {
                 if (intValues.ContainsKey(key))
                 {
@@ -337,7 +344,7 @@ namespace Welbeno
         /// <returns>配置项的decimal值</returns>
         public decimal GetDecimal(string key, decimal _default = 0M)
         {
-            lock (decimalLock)
+            lock (decimalLock) lock (stringLock)
             {
                 if (decimalValues.ContainsKey(key))
                 {
@@ -365,7 +372,7 @@ namespace Welbeno
         /// <param name="value">配置项的decimal新值</param>
         public void SetDecimal(string key, decimal value)
         {
-            lock (decimalLock)
+            lock (decimalLock) lock (stringLock)
             {
                 if (decimalValues.ContainsKey(key))
                 {
@@ -389,7 +396,7 @@ namespace Welbeno
         /// <returns>配置项的bool值</returns>
         public bool GetBool(string key, bool _default = false)
         {
-            lock (boolLock)
+            lock (boolLock) lock (stringLock)
             {
                 if (boolValues.ContainsKey(key))
                 {
@@ -418,7 +425,7 @@ namespace Welbeno
         /// <param name="value">配置项的新值</param>
         public void SetBool(string key, bool value)
         {
-            lock (boolLock)
+            lock (boolLock) lock (stringLock)
             {
                 if (boolValues.ContainsKey(key))
                 {

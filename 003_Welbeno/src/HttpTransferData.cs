@@ -70,6 +70,7 @@ namespace Welbeno
         public bool DownFile(string url, string savePath)
         {
             string proxy = this.GetProxy();
+            string tempPath = savePath + ".tmp";
             try
             {
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(this.ValidateServerCertificate);
@@ -80,14 +81,13 @@ namespace Welbeno
                 {
                     directory.Create();
                 }
-                // Any old file is removed first, so the Append mode below always starts from an
-                // empty file. If the request fails after this point, the old file is gone and an
-                // empty or partial file stays behind.
-                if (File.Exists(savePath))
+                // The download goes to a temporary file, emptied first so the Append mode below
+                // starts from an empty file. Only a finished download replaces the old file.
+                if (File.Exists(tempPath))
                 {
-                    File.Delete(savePath);
+                    File.Delete(tempPath);
                 }
-                FileStream fileStream = new FileStream(savePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                FileStream fileStream = new FileStream(tempPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                 try
                 {
                     HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
@@ -138,11 +138,20 @@ namespace Welbeno
                         fileStream.Dispose();
                     }
                 }
+                if (File.Exists(savePath))
+                {
+                    File.Delete(savePath);
+                }
+                File.Move(tempPath, savePath);
                 return true;
             }
             catch (Exception exception)
             {
                 LogHelper.Log.Fatal("Exception DownFile url=" + url + " proxy=" + proxy + " error=", exception);
+                if (File.Exists(tempPath))
+                {
+                    File.Delete(tempPath);
+                }
                 return false;
             }
         }
@@ -154,6 +163,7 @@ namespace Welbeno
             {
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(this.ValidateServerCertificate);
                 FileInfo fileInfo = new FileInfo(savePath);
+                string tempPath = fileInfo.FullName + ".tmp";
                 DirectoryInfo directory = fileInfo.Directory;
                 if (!directory.Exists)
                 {
@@ -178,6 +188,26 @@ namespace Welbeno
                             error = e.Error.Message + @"
 " + e.Error.StackTrace;
                         }
+                        try
+                        {
+                            // The download goes to a temporary file. Only a finished one replaces the
+                            // old file; a failed one is removed and leaves the old file as it was.
+                            if (success)
+                            {
+                                File.Delete(fileInfo.FullName);
+                                File.Move(tempPath, fileInfo.FullName);
+                            }
+                            else if (File.Exists(tempPath))
+                            {
+                                File.Delete(tempPath);
+                            }
+                        }
+                        catch (Exception replaceError)
+                        {
+                            success = false;
+                            error = replaceError.Message + @"
+" + replaceError.StackTrace;
+                        }
                         if (DownloadFileCompleted != null)
                         {
                             DownloadFileCompleted(success, path, error);
@@ -194,7 +224,7 @@ namespace Welbeno
                     // outcome arrives through DownloadFileCompleted. savePath is passed as the
                     // user state, so the callback gets the path as the caller wrote it rather than
                     // the full path.
-                    client.DownloadFileAsync(new Uri(url), fileInfo.FullName, savePath);
+                    client.DownloadFileAsync(new Uri(url), tempPath, savePath);
                 }
                 return true;
             }

@@ -166,9 +166,8 @@ namespace Welbeno
                 return false;
             }
 
-            // Empty entries are dropped, so "1..2.3.4" still splits into four parts and passes the
-            // count check.
-            string[] ipages = str.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+            // Empty entries are kept, so "1..2.3.4" splits into five parts and fails the count check.
+            string[] ipages = str.Split(new string[] { "." }, StringSplitOptions.None);
             if (4 != ipages.Length)
             {
                 //ip地址必须包括4段
@@ -176,9 +175,9 @@ namespace Welbeno
             }
 
 
-            // A segment that is not a number reads as 0, so it fails only in the first position,
-            // where 0 is rejected. Leading or trailing spaces inside a segment are accepted by int
-            // parsing.
+            // A segment that is not a number, or is empty, fails the range check: it reads as 0 in
+            // the first position and as -1 in the others. Leading or trailing spaces inside a
+            // segment are accepted by int parsing.
             int aa = ToInt(ipages[0], 0);
             if (aa <= 0 || aa > 255)
             {
@@ -186,7 +185,7 @@ namespace Welbeno
                 return false;
             }
 
-            int bb = ToInt(ipages[1], 0);
+            int bb = ToInt(ipages[1], -1);
             if (bb < 0 || bb > 255)
             {
                 //第二段IP地址的范围：0-255
@@ -194,7 +193,7 @@ namespace Welbeno
             }
 
 
-            int cc = ToInt(ipages[2], 0);
+            int cc = ToInt(ipages[2], -1);
             if (cc < 0 || cc > 255)
             {
                 //第三段IP地址的范围：0-255
@@ -202,7 +201,7 @@ namespace Welbeno
             }
 
 
-            int dd = ToInt(ipages[3], 0);
+            int dd = ToInt(ipages[3], -1);
             // "dd >= 256" is the same range check as "> 255" in the other segments.
             if (dd < 0 || dd >= 256)
             {
@@ -357,9 +356,12 @@ namespace Welbeno
             int[] rps = new int[3];
             for (int i = 0; i < strs.Length; i++)
             {
-                // The byte cast wraps out-of-range values: 300 becomes 44 and -1 becomes 255, so
-                // FromArgb never throws here. Non-numeric parts become 0.
-                rps[i] = (byte)strs[i].ToInt();
+                // A part outside 0-255 gives null, as other bad text does. Non-numeric parts become 0.
+                rps[i] = strs[i].ToInt();
+                if (rps[i] < 0 || rps[i] > 255)
+                {
+                    return null;
+                }
             }
 
             return Color.FromArgb(rps[0], rps[1], rps[2]);
