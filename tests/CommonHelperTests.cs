@@ -29,8 +29,8 @@ namespace Tests
             // A QR text row covers two matrix rows: "hello" is a 21-module code with a 4-module
             // quiet zone on each side, 29 rows in all, so 15 text rows.
             Assert.Equal(15, CheckPrinterStream(BarCodes.GetQrCode("hello", 25)));
-            // The bar code steps one matrix row at a time.
-            Assert.Equal(10, CheckPrinterStream(BarCodes.GetBarCode("12345", 40, 10)));
+            // The bar code pairs matrix rows the same way: 10 rows give 5 text rows.
+            Assert.Equal(5, CheckPrinterStream(BarCodes.GetBarCode("12345", 40, 10)));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using CommonHelper;
@@ -51,6 +52,35 @@ namespace Tests
             Thread.Sleep(3000);
             Assert.False(client.IsConnected);
             Assert.Equal("connected;received:扫码 ünï 123;", events);
+        }
+
+        [Fact]
+        public void SendMessagesWhileNotConnectedStartOneConnection()
+        {
+            // "droppk"'s broker address, held by a listener that never answers, so each connect
+            // stays pending.
+            var broker = new TcpListener(IPAddress.Parse("127.0.0.2"), 1883);
+            broker.Start();
+            var client = new MqttAliBase("droppk", "dev", "secret");
+            try
+            {
+                for (int i = 0; i < 5; i++)
+                {
+                    client.SendMessage("lost");
+                }
+                Thread.Sleep(1000);
+                int connections = 0;
+                for (; broker.Pending(); connections++)
+                {
+                    broker.AcceptTcpClient();
+                }
+                Assert.Equal(1, connections);
+            }
+            finally
+            {
+                client.DisConnect();
+                broker.Stop();
+            }
         }
 
         private static Process StartBroker(string config)

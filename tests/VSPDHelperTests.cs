@@ -16,12 +16,15 @@ namespace Tests
         private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
         private const string PortPairs = @"SOFTWARE\Eltima\Virtual Serial Port Driver for Windows 6.0\PortPairs";
 
-        private static void SetDriverEntry(bool present)
+        /// <summary>Null removes the driver's entry; an uninstaller that cannot be started makes any run of it fail.</summary>
+        private static void SetDriverEntry(string version, string uninstaller = "/no/such/uninstaller")
         {
             Registry.LocalMachine.CreateSubKey(Uninstall + @"\Other").SetValue("DisplayName", "Other Program");
-            if (present)
+            if (version != null)
             {
-                Registry.LocalMachine.CreateSubKey(Uninstall + @"\VSPDTest").SetValue("DisplayName", "Virtual Serial Port VSPDDriver 6.9");
+                RegistryKey entry = Registry.LocalMachine.CreateSubKey(Uninstall + @"\VSPDTest");
+                entry.SetValue("DisplayName", "Virtual Serial Port VSPDDriver " + version);
+                entry.SetValue("UninstallString", uninstaller);
             }
             else
             {
@@ -32,11 +35,11 @@ namespace Tests
         [Fact]
         public void InstalledVSPDLooksForTheDriverEntry()
         {
-            SetDriverEntry(false);
+            SetDriverEntry(null);
             Assert.False(new VSPDHelper().InstalledVSPD);
-            SetDriverEntry(true);
+            SetDriverEntry("6.0");
             Assert.True(new VSPDHelper().InstalledVSPD);
-            SetDriverEntry(false);
+            SetDriverEntry(null);
         }
 
         [Fact]
@@ -91,11 +94,18 @@ namespace Tests
             File.WriteAllText(installer, "#!/bin/sh\necho \"$1\" > \"" + dir + "/args\"\ncp /bin/sleep \"" + dir + "/VSPDMonitor\"\n\"" + dir + "/VSPDMonitor\" 60 &\necho $! > \"" + dir + "/pid\"\n");
             Process.Start("chmod", "+x " + installer).WaitForExit();
 
-            SetDriverEntry(true);
+            SetDriverEntry("6.0");
             Assert.True(Install(installer));
             Assert.False(File.Exists(Path.Combine(dir, "args")));
 
-            SetDriverEntry(false);
+            // An older driver is uninstalled and the installer still runs.
+            SetDriverEntry("5.4", "/usr/bin/touch");
+            Assert.True(Install(installer));
+            Assert.Equal("/VERYSILENT", File.ReadAllText(Path.Combine(dir, "args")).Trim());
+            File.Delete(Path.Combine(dir, "args"));
+
+            SetDriverEntry(null);
+            Assert.False(Install(Path.Combine(dir, "missing.sh")));
             Assert.True(Install(installer));
             Assert.Equal("/VERYSILENT", File.ReadAllText(Path.Combine(dir, "args")).Trim());
             // Killed: gone, or a zombie that no one has reaped yet (SIGKILL lands asynchronously).

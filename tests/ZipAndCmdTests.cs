@@ -39,6 +39,7 @@ namespace Tests
             File.WriteAllText(file, "old");
             Assert.True(cmdHelper.WriteCMDContent("^XA^FD扫码^FS^XZ", file));
             Assert.Equal("^XA^FD扫码^FS^XZ", File.ReadAllText(file));
+            Assert.Equal((byte)'^', File.ReadAllBytes(file)[0]);
             Assert.False(cmdHelper.WriteCMDContent("x", Path.Combine(file, "no", "dir")));
         }
 

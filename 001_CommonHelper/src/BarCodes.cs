@@ -88,9 +88,9 @@ namespace CommonHelper
                 // Uses the same width and height as the options, taken here from Options instead
                 // of the local variables. Defaults: 500 by 150 when null.
                 BitMatrix b = new MultiFormatWriter().encode(value, BarcodeFormat.CODE_128, write.Options.Width, write.Options.Height);
-                // Unlike the QR branch, this steps one row at a time, so each text row pairs row i
-                // with row i+1.
-                for (var i = 0; i < b.Height; i++)
+                // As in the QR branch, each text row pairs row i with row i+1, so the loop steps by
+                // 2.
+                for (var i = 0; i < b.Height; i += 2)
                 {
                     for (int k = 0; k < left; k++)
                     {

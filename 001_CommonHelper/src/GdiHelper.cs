@@ -145,7 +145,13 @@ namespace CommonHelper
             }
             // This draws on the whole-screen DC, so the region must be in screen coordinates.
             IntPtr hdc = WinAPI.GetDC(IntPtr.Zero);
-            WinAPI.SelectClipRgn(hdc, region.GetHrgn(Graphics.FromHdc(hdc)));
+            // SelectClipRgn keeps its own copy, so the region handle and the Graphics are released
+            // at once.
+            Graphics screen = Graphics.FromHdc(hdc);
+            IntPtr hrgn = region.GetHrgn(screen);
+            WinAPI.SelectClipRgn(hdc, hrgn);
+            region.ReleaseHrgn(hrgn);
+            screen.Dispose();
             WinAPI.RECT wRectGDI = new WinAPI.RECT();
             WinAPI.GetClipBox(hdc, ref wRectGDI);
             IntPtr highlightBrush = HighlightBrush;

@@ -69,13 +69,13 @@ namespace CommonHelper
         /// <summary>
         /// 新的窗口处理
         /// </summary>
-        private int NewWindowProc(IntPtr h, int m, int wp, int lp)
+        private int NewWindowProc(IntPtr h, int m, int wp, IntPtr lp)
         {
             if (m == const_sendid)
             {
                 // The data block is only valid while the sender's SendMessage call is blocked, so
                 // the string is read here, before returning.
-                COPYDATASTRUCT RetVal = (COPYDATASTRUCT)(Marshal.PtrToStructure(new IntPtr(lp), typeof(COPYDATASTRUCT)));
+                COPYDATASTRUCT RetVal = (COPYDATASTRUCT)(Marshal.PtrToStructure(lp, typeof(COPYDATASTRUCT)));
                 if (this.GetMessage != null)
                 {
                     // The sender's wParam is reported as MsgID. SendMessage in this class always
@@ -139,7 +139,7 @@ namespace CommonHelper
 
         //处理消息
         [DllImport("user32.dll")]
-        private static extern int CallWindowProc(int lpPrevWndFunc, IntPtr hWnd, int Msg, int wParam, int lParam);
+        private static extern int CallWindowProc(int lpPrevWndFunc, IntPtr hWnd, int Msg, int wParam, IntPtr lParam);
 
         //设置消息
         [DllImport("user32.dll", EntryPoint = "SetWindowLongA")]
@@ -153,7 +153,7 @@ namespace CommonHelper
         [DllImport("user32")]
         private static extern bool ChangeWindowMessageFilter(uint msg, int flags);
 
-        private delegate int NewProc(IntPtr hWnd, int msg, int wParam, int lParam);
+        private delegate int NewProc(IntPtr hWnd, int msg, int wParam, IntPtr lParam);
         #endregion
 
 

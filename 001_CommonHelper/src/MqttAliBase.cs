@@ -21,6 +21,7 @@ namespace CommonHelper
 
         private MqttClient _client;
         private MqttSign _sign;
+        private Thread _connectThread;
        
         public event EventHandler<EventArgs> MqttConnected;
         public event EventHandler<EventArgs> MqttConnectClosed;
@@ -93,9 +94,13 @@ namespace CommonHelper
         public void Connect()
         {
             // This clears a stop requested by an earlier DisConnect, so the new thread is allowed
-            // to run.
+            // to run. A connect thread that still runs goes on trying, so no second one races it
+            // on the shared client.
             _disposed = false;
+            if (_connectThread != null && _connectThread.IsAlive)
+                return;
             var mThread = new Thread(Do);
+            _connectThread = mThread;
             mThread.Start();
         }
 
@@ -104,10 +109,14 @@ namespace CommonHelper
         /// </summary>
         private void ConnectServer()
         {
-            // DisConnect sets _disposed to true, so the next line must reset it. Without that
-            // reset, Do would stop after one attempt and a later close would not reconnect.
+            // DisConnect sets _disposed to true, so the next line puts back the value from before.
+            // Without that, Do would stop after one attempt and a later close would not reconnect;
+            // a stop that the user asked for meanwhile stays, and no new client is made.
+            bool disposed = _disposed;
             DisConnect();
-            _disposed = false;
+            _disposed = disposed;
+            if (_disposed)
+                return;
 
             _client = new
               MqttClient(_url);
@@ -153,8 +162,9 @@ namespace CommonHelper
         /// </summary>
         public void SendMessage(string text)
         {
-            // Connect only starts a background thread and returns at once. It does not wait, so
-            // the publish below happens only if a connection is already up when it is checked.
+            // Connect only starts a background thread, unless one is already trying, and returns at
+            // once. It does not wait, so the publish below happens only if a connection is already
+            // up when it is checked.
             while (!IsConnected)
             {
                 Connect();

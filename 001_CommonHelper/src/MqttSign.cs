@@ -156,10 +156,12 @@ namespace CommonHelper
 			UTF8Encoding encoding = new UTF8Encoding();
 			byte[] currentBuffer = encoding.GetBytes(plainText);
 			// Key and text are both UTF-8 encoded, so non-ASCII input changes the bytes hashed.
-			HMACSHA256 hmac = new HMACSHA256(encoding.GetBytes(key));
-			// BitConverter yields pairs joined by separators; removing them leaves a 64-character
-			// hex string for the 32-byte hash, in upper case.
-			return BitConverter.ToString(hmac.ComputeHash(currentBuffer)).Replace(GetString(762), string.Empty);
+			using (HMACSHA256 hmac = new HMACSHA256(encoding.GetBytes(key)))
+			{
+				// BitConverter yields pairs joined by separators; removing them leaves a 64-character
+				// hex string for the 32-byte hash, in upper case.
+				return BitConverter.ToString(hmac.ComputeHash(currentBuffer)).Replace(GetString(762), string.Empty);
+			}
 		}
 
 		//

@@ -29,11 +29,10 @@ namespace CommonHelper
                 try
                 {
                     bool isInstall = false;
-                    string registryPath = @"SOFTWARE\";
-                    // The second argument is a substring that must appear in DisplayName for a
-                    // match to count as the wanted install. It does not select the registry path
-                    // to search.
-                    bool isvspddriver = checkIsInstall("VSPDDriver", registryPath, ref isInstall);
+                    // The second argument is a substring, the wanted version, that must appear in
+                    // DisplayName for a match to count as the wanted install. It does not select
+                    // the registry path to search.
+                    bool isvspddriver = checkIsInstall("VSPDDriver", version, ref isInstall);
                     return isvspddriver;
                 }
                 catch { return false; }
@@ -77,9 +76,9 @@ namespace CommonHelper
             {
                 RegistryKey sunKey = uninstallKey.OpenSubKey(subNames[i]);
                 object value = sunKey.GetValue("DisplayName");
-                // Subkeys without a DisplayName are skipped without being closed.
                 if (value == null)
                 {
+                    sunKey.Close();
                     continue;
                 }
                 if (!value.ToString().ToLower().Contains(nameKey.ToLower()))
@@ -158,9 +157,9 @@ namespace CommonHelper
                 Task.Factory.StartNew(() =>
                 {
                     bool isInstall = false;
-                    // A driver that is already detected ends the task at once with a true event
-                    // and no installer run.
-                    if (checkIsInstall("VSPDDriver", @"SOFTWARE\", ref isInstall))
+                    // A driver of the wanted version ends the task at once with a true event and no
+                    // installer run. An older one has its uninstaller started, and the installer runs.
+                    if (checkIsInstall("VSPDDriver", version, ref isInstall) && isInstall)
                     {
                         if (InstallVSPDEvent != null)
                         {
@@ -187,7 +186,7 @@ namespace CommonHelper
                         }
                         Thread.Sleep(300);
                     }
-                    var result = checkIsInstall("VSPDDriver", @"SOFTWARE\", ref isInstall);
+                    var result = checkIsInstall("VSPDDriver", version, ref isInstall) && isInstall;
                     if (InstallVSPDEvent != null)
                     {
 
@@ -195,7 +194,16 @@ namespace CommonHelper
 
                     }
                 }
-                    );
+                    ).ContinueWith(task =>
+                    {
+                        // A failure inside the task, such as an installer that cannot be started,
+                        // is logged and reported as false.
+                        Log.Error("安装VSPD程序异常：", task.Exception);
+                        if (InstallVSPDEvent != null)
+                        {
+                            InstallVSPDEvent(this, false);
+                        }
+                    }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -271,9 +279,9 @@ namespace CommonHelper
                 try
                 {
                     // Pairs are read from the registry records written by this helper and named
-                    // "Port1_Port2", not from the driver itself. Any failure, such as a missing
-                    // key, yields an empty list.
-                    RegistryKey foftwareKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE\Eltima\Virtual Serial Port Driver for Windows {0}\PortPairs", version), true);
+                    // "Port1_Port2", not from the driver itself. The key is opened for reading
+                    // only. Any failure, such as a missing key, yields an empty list.
+                    RegistryKey foftwareKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE\Eltima\Virtual Serial Port Driver for Windows {0}\PortPairs", version));
                     string[] subNames = foftwareKey.GetSubKeyNames();
                     if (subNames.Length > 0)
                         pair.AddRange(subNames);
@@ -412,7 +420,9 @@ namespace CommonHelper
                 Marshal.WriteInt16(ptr, Marshal.SizeOf(typeof(ProgramAccess)) * i + maskByte.Length, 0);
             }
 
-            return SetAccessList(new System.Text.StringBuilder(Port), ptr, size);
+            bool result = SetAccessList(new System.Text.StringBuilder(Port), ptr, size);
+            Marshal.FreeHGlobal(ptr);
+            return result;
         }
         /// <summary>
         /// 设置信号线
@@ -436,7 +446,9 @@ namespace CommonHelper
             Marshal.WriteInt32(ptr, Marshal.OffsetOf(typeof(Wiring), "RTS").ToInt32(), wr.RTS);
             Marshal.WriteInt32(ptr, Marshal.OffsetOf(typeof(Wiring), "OUT1").ToInt32(), wr.OUT1);
             Marshal.WriteInt32(ptr, Marshal.OffsetOf(typeof(Wiring), "OUT2").ToInt32(), wr.OUT2);
-            return SetWiring(new System.Text.StringBuilder(Port), ptr, size);
+            bool result = SetWiring(new System.Text.StringBuilder(Port), ptr, size);
+            Marshal.FreeHGlobal(ptr);
+            return result;
         }
 
 

@@ -60,6 +60,7 @@ namespace CommonHelper
             // Blocks the caller until the tool ends. Only exit code 0 counts as success.
             p.WaitForExit();
             int code = p.ExitCode;
+            p.Dispose();
             return code == 0;
         }
 

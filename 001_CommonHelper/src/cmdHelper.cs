@@ -40,9 +40,9 @@ namespace CommonHelper
         /// <returns>true or false</returns>
         public static bool WriteCMDContent(string content, string path)
         {
-            // The file is written as UTF-8. Whether a BOM is included depends on
-            // Encoding.GetEncoding("UTF-8").
-            if (!WriteFile(content, path, Encoding.GetEncoding("UTF-8")))
+            // The file is written as UTF-8 without a BOM, which the command interpreter would read
+            // as part of the first command.
+            if (!WriteFile(content, path, new UTF8Encoding(false)))
             {
                 return false;
             }

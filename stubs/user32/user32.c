@@ -3,19 +3,16 @@
  * ChangeWindowMessageFilter. Built as a Linux shared library named user32.dll, which Mono loads
  * for [DllImport("user32.dll")]. A window here is only a handle with a recorded procedure; a
  * copy-data message to a window with none (another program's) is written to standard output. */
-#define _GNU_SOURCE
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
-#include <string.h>
-#include <sys/mman.h>
 
 #define GWL_WNDPROC (-4)
 #define WM_COPYDATA 74
 #define MAX_SLOTS 1024
 #define MAX_WINDOWS 256
 
-typedef int (*WNDPROC)(void *hwnd, int msg, int wParam, int lParam);
+typedef int (*WNDPROC)(void *hwnd, int msg, int wParam, intptr_t lParam);
 
 typedef struct {
     void *dwData;
@@ -75,31 +72,12 @@ int32_t SetWindowLongA(void *hwnd, int index, intptr_t newLong)
     return previous;
 }
 
-int CallWindowProc(int previous, void *hwnd, int msg, int wParam, int lParam)
+int CallWindowProc(int previous, void *hwnd, int msg, int wParam, intptr_t lParam)
 {
     pthread_mutex_lock(&lock);
     WNDPROC proc = slot_proc(previous);
     pthread_mutex_unlock(&lock);
     return proc ? proc(hwnd, msg, wParam, lParam) : 0;
-}
-
-/* Memory below 2^31, because the project's window procedure takes lParam as a 32-bit int. */
-static void *low_page(void)
-{
-#ifdef MAP_32BIT
-    void *p = mmap(NULL, 4096, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT, -1, 0);
-    if (p != MAP_FAILED)
-        return p;
-#endif
-    for (uintptr_t hint = 0x10000000; hint < 0x80000000u; hint += 0x100000) {
-        void *q = mmap((void *)hint, 4096, PROT_READ | PROT_WRITE,
-                       MAP_PRIVATE | MAP_ANONYMOUS | MAP_FIXED_NOREPLACE, -1, 0);
-        if (q != MAP_FAILED && (uintptr_t)q < 0x80000000u)
-            return q;
-        if (q != MAP_FAILED)
-            munmap(q, 4096);
-    }
-    return NULL;
 }
 
 intptr_t SendMessage(void *hwnd, int msg, int wParam, void *lParam)
@@ -113,15 +91,7 @@ intptr_t SendMessage(void *hwnd, int msg, int wParam, void *lParam)
         fflush(stdout);
         return 1;
     }
-    if (msg != WM_COPYDATA)
-        return proc(hwnd, msg, wParam, (int)(intptr_t)lParam);
-    COPYDATASTRUCT *copy = low_page();
-    if (copy == NULL)
-        return 0;
-    memcpy(copy, lParam, sizeof *copy);
-    int result = proc(hwnd, msg, wParam, (int)(intptr_t)copy);
-    munmap(copy, 4096);
-    return result;
+    return proc(hwnd, msg, wParam, (intptr_t)lParam);
 }
 
 int ChangeWindowMessageFilter(unsigned int msg, int flags)
