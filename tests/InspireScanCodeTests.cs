@@ -50,11 +50,17 @@ namespace Tests
             return text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
         }
 
-        [Fact]
-        public void ProgramPollsTheScannerAndForwardsScansUntilExit()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ProgramPollsTheScannerAndForwardsScansUntilExit(bool pluggedAtStart)
         {
             string scanner = Path.Combine(WelbenoTests.NewTempDir(), "scanner.txt");
             Environment.SetEnvironmentVariable("ISP_SCANNER_FILE", scanner);
+            if (pluggedAtStart)
+            {
+                File.WriteAllText(scanner, "");
+            }
             File.AppendAllText(LogFile, "");
             int logStart = File.ReadAllText(LogFile).Length;
             Func<string> newLog = () => File.ReadAllText(LogFile).Substring(logStart);
@@ -70,11 +76,14 @@ namespace Tests
                 Form1 form = Application.OpenForms.OfType<Form1>().Single();
                 try
                 {
-                    MqttAliBaseTests.WaitFor(() => newLog().Contains("#448"));
-                    Thread.Sleep(2500);
-                    File.WriteAllText(scanner, "");
+                    if (!pluggedAtStart)
+                    {
+                        MqttAliBaseTests.WaitFor(() => newLog().Contains("#448"));
+                        Thread.Sleep(2500);
+                        File.WriteAllText(scanner, "");
+                    }
                     MqttAliBaseTests.WaitFor(() => newLog().Contains("#428"));
-                    Assert.Equal(1, Count(newLog(), "#448"));
+                    Assert.Equal(pluggedAtStart ? 0 : 1, Count(newLog(), "#448"));
                     Assert.Equal(1, Count(newLog(), "#428"));
 
                     File.AppendAllText(scanner, "6901234567892\n");
@@ -88,7 +97,7 @@ namespace Tests
                     bool iconDisposed = false;
                     ((NotifyIcon)field.GetValue(form)).Disposed += (s, e) => iconDisposed = true;
                     var exit = (ToolStripMenuItem)typeof(Form1).GetField("exitMenuItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-                    form.Invoke(new Action(exit.PerformClick));
+                    form.BeginInvoke(new Action(exit.PerformClick));
                     Assert.True(program.Join(10000));
                     Assert.True(iconDisposed);
                     File.Delete(scanner);

@@ -121,6 +121,9 @@ namespace InspireScanCode
                     }
                 }
             });
+            // The window is made here, on the UI thread, so the polling thread hands the library
+            // a handle whose messages reach WndProc, also when the device is there at start.
+            CreateHandle();
             // A background thread does not keep the process alive after the form closes.
             thread.IsBackground = true;
             thread.Start();
@@ -174,12 +177,13 @@ namespace InspireScanCode
             {
                 result = false;
             }
-            // The scan is logged only when extracting and sending raised no exception.
+            // The scan is logged only when extracting and sending raised no exception, and the
+            // library is told whether they did.
             if (result)
             {
                 LogHelper.Log.Info(string.Concat(GetResourceString(6), text));
             }
-            return true;
+            return result;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
