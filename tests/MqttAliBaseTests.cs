@@ -60,7 +60,7 @@ namespace Tests
             // "droppk"'s broker address, held by a listener that never answers, so each connect
             // stays pending.
             var broker = new TcpListener(IPAddress.Parse("127.0.0.2"), 1883);
-            // The reconnect test's broker may have left closed connections on this port.
+            // The reconnect test's broker, now gone, may have left closed connections on this port.
             broker.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             broker.Start();
             var client = new MqttAliBase("droppk", "dev", "secret");
@@ -131,6 +131,7 @@ namespace Tests
             {
                 client?.DisConnect();
                 broker.Kill();
+                broker.WaitForExit();
             }
         }
     }
