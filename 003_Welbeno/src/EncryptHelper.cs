@@ -17,9 +17,9 @@ namespace Welbeno
         public static byte[] RSAEncry(string str, string _pemContent)
         {
             RSAParameters _rsaParameters = ConvertToRsaParameters(_pemContent);
-            RSACryptoServiceProvider _rsaPrivateKey = new RSACryptoServiceProvider();
-            _rsaPrivateKey.ImportParameters(_rsaParameters);
-            return _rsaPrivateKey.Encrypt(Encoding.UTF8.GetBytes(str), false);
+            RSACryptoServiceProvider _rsaPublicKey = new RSACryptoServiceProvider();
+            _rsaPublicKey.ImportParameters(_rsaParameters);
+            return _rsaPublicKey.Encrypt(Encoding.UTF8.GetBytes(str), false);
         }
 
         public static byte[] RSAEntryFromByte(string str, byte[] bs)
@@ -37,14 +37,14 @@ namespace Welbeno
         public static string AESDecrypt(string str, string key, bool LogHttpPostRaw = false)
         {
             byte[] keyArray;
-            byte[] toEncryptArray=null;
+            byte[] toDecryptArray=null;
 
             if (String.IsNullOrWhiteSpace(str))
             {
                 return "";
             }
             keyArray = Encoding.UTF8.GetBytes(key);
-            toEncryptArray = Convert.FromBase64String(str);
+            toDecryptArray = Convert.FromBase64String(str);
             using (RijndaelManaged rDel = new RijndaelManaged())
             {
                 rDel.Key = keyArray;
@@ -52,8 +52,8 @@ namespace Welbeno
                 rDel.Padding = PaddingMode.PKCS7;
                 using (ICryptoTransform cTransform = rDel.CreateDecryptor())
                 {
-                    byte[] rr = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
-                    string cResult = Encoding.UTF8.GetString(rr);
+                    byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
+                    string cResult = Encoding.UTF8.GetString(resultArray);
 
                     if (LogHttpPostRaw)
                     {
@@ -85,8 +85,8 @@ namespace Welbeno
 
                 using (ICryptoTransform cTransform = rDel.CreateEncryptor())
                 {
-                    byte[] rr = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
-                    return Convert.ToBase64String(rr, 0, rr.Length);
+                    byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+                    return Convert.ToBase64String(resultArray, 0, resultArray.Length);
                 }
             }
         }
@@ -96,117 +96,115 @@ namespace Welbeno
         /// </summary>
         /// <param name="pemContent"></param>
         /// <returns></returns>
-        private static RSAParameters ConvertToRsaParameters(object pemContent)
+        private static RSAParameters ConvertToRsaParameters(string pemContent)
         {
-            RSAParameters o = new RSAParameters();
+            RSAParameters parameters = new RSAParameters();
 
-            byte[] s = GetPemBytes(pemContent);
+            byte[] der = GetPemBytes(pemContent);
 
-            int z, y;
+            int length, position;
 
-            if (s[0] != 0x30)
+            if (der[0] != 0x30)
             {
-                throw new Exception(string.Format("格式错误 Actual result is:{0}", s[0].ToString("x2")));
+                throw new Exception(string.Format("格式错误 Actual result is:{0}", der[0].ToString("x2")));
             }
 
-            y = 1;
-            z = ReadLength(s, ref y);
+            position = 1;
+            length = ReadLength(der, ref position);
 
-            y = y + 1 + 16;
-            z = ReadLength(s, ref y);
+            position = position + 1 + 16;
+            length = ReadLength(der, ref position);
 
-            y = y + 1 + 2;
-            z = ReadLength(s, ref y);
+            position = position + 1 + 2;
+            length = ReadLength(der, ref position);
 
-            y = y + 1;
-            o.Modulus = ReadInteger(s, ref y);
+            position = position + 1;
+            parameters.Modulus = ReadInteger(der, ref position);
 
-            o.Exponent = ReadInteger(s, ref y);
+            parameters.Exponent = ReadInteger(der, ref position);
 
-            return o;
+            return parameters;
         }
 
         /// <summary>
         /// 字符解码成长度
         /// </summary>
-        /// <param name="e"></param>
-        /// <param name="o"></param>
+        /// <param name="der"></param>
+        /// <param name="position"></param>
         /// <returns></returns>
-        static int ReadLength(object e, ref int o)
+        static int ReadLength(byte[] der, ref int position)
         {
-            int s, z, aa;
-            s = ((byte[])e)[o];
-            if (s == 0)
+            int lengthByte, length, byteIndex;
+            lengthByte = der[position];
+            if (lengthByte == 0)
             {
                 throw new ArgumentOutOfRangeException("length", "错误的格式");
             }
-            if (s < 128)
+            if (lengthByte < 128)
             {
-                return s;
+                return lengthByte;
             }
 
-            s &= 127;
-            z = 0;
-            aa = s - 1;
-            while (aa >= 0)
+            lengthByte &= 127;
+            length = 0;
+            byteIndex = lengthByte - 1;
+            while (byteIndex >= 0)
             {
-                o = o + 1;
-                z += ((byte[])e)[o] << (aa * 8);
-                aa--;
+                position = position + 1;
+                length += der[position] << (byteIndex * 8);
+                byteIndex--;
             }
-            return z;
+            return length;
         }
 
-        static byte[] GetPemBytes(object e)
+        static byte[] GetPemBytes(string pem)
         {
-            string y;
-            string z;
+            string keyType;
+            string header;
             string footer;
-            string aa;
             string body;
 
             //RSA公钥
-            y = "PUBLIC KEY";
-            aa = (string)e;
-            z = string.Format("-----BEGIN {0}-----", y);
-            footer = string.Format("-----END {0}-----", y);
-            int start = aa.IndexOf(z) + z.Length;
-            int end = aa.IndexOf(footer, start);
-            body = aa;
+            keyType = "PUBLIC KEY";
+            header = string.Format("-----BEGIN {0}-----", keyType);
+            footer = string.Format("-----END {0}-----", keyType);
+            int start = pem.IndexOf(header) + header.Length;
+            int end = pem.IndexOf(footer, start);
+            body = pem;
             if (end > 0 && start > 0 && end - start > 0)
             {
-                body = aa.Substring(start, end - start);
+                body = pem.Substring(start, end - start);
             }
             return Convert.FromBase64String(body);
         }
 
-        private static byte[] ReadInteger(object e, ref int o)
+        private static byte[] ReadInteger(byte[] der, ref int position)
         {
-            EncryptHelper.DerSegment s = new EncryptHelper.DerSegment();
-            int z;
+            DerSegment segment = new DerSegment();
+            int length;
 
-            if (((byte[])e)[o] != 0x02)
+            if (der[position] != 0x02)
             {
                 throw new Exception("实体没有找到");
             }
 
-            o = o + 1;
-            z = ReadLength(e, ref o);
-            s.StartIndex = o + 1;
-            s.EndIndex = s.StartIndex + z - 1;
-            o = s.StartIndex;
+            position = position + 1;
+            length = ReadLength(der, ref position);
+            segment.StartIndex = position + 1;
+            segment.EndIndex = segment.StartIndex + length - 1;
+            position = segment.StartIndex;
 
-            while (((byte[])e)[o] == 0)
+            while (der[position] == 0)
             {
-                o = o + 1;
+                position = position + 1;
             }
-            if (((byte[])e)[o] > 127)
+            if (der[position] > 127)
             {
-                s.StartIndex = o;
+                segment.StartIndex = position;
             }
 
-            byte[] byteData = ((IEnumerable<byte>)e).Where(new Func<byte, int, bool>(s.IsInRange)).ToArray();
-            o = s.EndIndex + 1;
+            byte[] byteData = der.Where(segment.IsInRange).ToArray();
+            position = segment.EndIndex + 1;
             return byteData;
         }
 

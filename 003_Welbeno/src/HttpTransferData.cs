@@ -91,9 +91,9 @@ namespace Welbeno
                 try
                 {
                     HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
-                    // 0x186a0 ms is 100 seconds. This covers only getting the response and ignores
+                    // 100000 ms is 100 seconds. This covers only getting the response and ignores
                     // this.Timeout.
-                    request.Timeout = 0x186a0;
+                    request.Timeout = 100000;
                     if (!string.IsNullOrWhiteSpace(proxy))
                     {
                         request.Proxy = new WebProxy(proxy);
@@ -104,11 +104,11 @@ namespace Welbeno
                         Stream stream = response.GetResponseStream();
                         try
                         {
-                            byte[] buffer = new byte[0x400];
+                            byte[] buffer = new byte[1024];
                             int count = stream.Read(buffer, 0, buffer.Length);
                             // The read timeout is set only after the first read, so the first read
-                            // is not covered by it. 0x186a0 is 100000 ms, that is 100 seconds.
-                            stream.ReadTimeout = 0x186a0;
+                            // is not covered by it. 100000 ms is 100 seconds.
+                            stream.ReadTimeout = 100000;
                             while (count > 0)
                             {
                                 fileStream.Write(buffer, 0, count);
@@ -127,7 +127,7 @@ namespace Welbeno
                     {
                         if (response != null)
                         {
-                            ((IDisposable)response).Dispose();
+                            response.Dispose();
                         }
                     }
                 }
@@ -237,7 +237,7 @@ namespace Welbeno
 
         public string HttpPostRaw(string url, string data, Dictionary<string, string> dcHeader = null, bool RecordLog = true)
         {
-            string outc = "";
+            string responseText = "";
             string proxy = this.GetProxy();
             try
             {
@@ -274,12 +274,12 @@ namespace Welbeno
                     {
                         using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                         {
-                            outc = reader.ReadToEnd();
+                            responseText = reader.ReadToEnd();
                         }
                     }
                     // A successful reply is always logged in full, whatever RecordLog is set to.
-                    LogHelper.Log.Info("no error,a response:" + outc);
-                    return outc;
+                    LogHelper.Log.Info("no error,a response:" + responseText);
+                    return responseText;
                 }
             }
             catch (Exception exception)

@@ -167,8 +167,8 @@ namespace Welbeno
             }
 
             // Empty entries are kept, so "1..2.3.4" splits into five parts and fails the count check.
-            string[] ipages = str.Split(new string[] { "." }, StringSplitOptions.None);
-            if (4 != ipages.Length)
+            string[] segments = str.Split(new string[] { "." }, StringSplitOptions.None);
+            if (4 != segments.Length)
             {
                 //ip地址必须包括4段
                 return false;
@@ -178,32 +178,32 @@ namespace Welbeno
             // A segment that is not a number, or is empty, fails the range check: it reads as 0 in
             // the first position and as -1 in the others. Leading or trailing spaces inside a
             // segment are accepted by int parsing.
-            int aa = ToInt(ipages[0], 0);
-            if (aa <= 0 || aa > 255)
+            int first = ToInt(segments[0], 0);
+            if (first <= 0 || first > 255)
             {
                 //第一段IP地址的范围：0-255，且该段不为0
                 return false;
             }
 
-            int bb = ToInt(ipages[1], -1);
-            if (bb < 0 || bb > 255)
+            int second = ToInt(segments[1], -1);
+            if (second < 0 || second > 255)
             {
                 //第二段IP地址的范围：0-255
                 return false;
             }
 
 
-            int cc = ToInt(ipages[2], -1);
-            if (cc < 0 || cc > 255)
+            int third = ToInt(segments[2], -1);
+            if (third < 0 || third > 255)
             {
                 //第三段IP地址的范围：0-255
                 return false;
             }
 
 
-            int dd = ToInt(ipages[3], -1);
-            // "dd >= 256" is the same range check as "> 255" in the other segments.
-            if (dd < 0 || dd >= 256)
+            int fourth = ToInt(segments[3], -1);
+            // "fourth >= 256" is the same range check as "> 255" in the other segments.
+            if (fourth < 0 || fourth >= 256)
             {
                 //第四段IP地址的范围：0-255
                 return false;
@@ -353,18 +353,18 @@ namespace Welbeno
                 return null;
             }
 
-            int[] rps = new int[3];
+            int[] rgb = new int[3];
             for (int i = 0; i < strs.Length; i++)
             {
                 // A part outside 0-255 gives null, as other bad text does. Non-numeric parts become 0.
-                rps[i] = strs[i].ToInt();
-                if (rps[i] < 0 || rps[i] > 255)
+                rgb[i] = strs[i].ToInt();
+                if (rgb[i] < 0 || rgb[i] > 255)
                 {
                     return null;
                 }
             }
 
-            return Color.FromArgb(rps[0], rps[1], rps[2]);
+            return Color.FromArgb(rgb[0], rgb[1], rgb[2]);
         }
 
 
