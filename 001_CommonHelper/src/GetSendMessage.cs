@@ -9,7 +9,7 @@ namespace CommonHelper
         /// <summary>
         /// 74 is the Windows copy-data message number.
         /// </summary>
-        private const int const_sendid = 74;
+        private const int WM_COPYDATA = 74;
 
         private readonly int OldProc;
         private readonly IntPtr hwnd;
@@ -32,7 +32,7 @@ namespace CommonHelper
             {
                 // Flag 1 adds the message to the process filter so that lower-privilege processes
                 // can still deliver it. Stop removes it with flag 2.
-                ChangeWindowMessageFilter(const_sendid, 1);//WIN 7及以上 
+                ChangeWindowMessageFilter(WM_COPYDATA, 1);//WIN 7及以上 
             }
 
             this.hwnd = handle;
@@ -62,7 +62,7 @@ namespace CommonHelper
 
             if (Environment.OSVersion.Version.Major > 5)
             {
-                ChangeWindowMessageFilter(const_sendid, 2);//WIN 7及以上 
+                ChangeWindowMessageFilter(WM_COPYDATA, 2);//WIN 7及以上 
             }
         }
 
@@ -71,16 +71,16 @@ namespace CommonHelper
         /// </summary>
         private int NewWindowProc(IntPtr h, int m, int wp, IntPtr lp)
         {
-            if (m == const_sendid)
+            if (m == WM_COPYDATA)
             {
                 // The data block is only valid while the sender's SendMessage call is blocked, so
                 // the string is read here, before returning.
-                COPYDATASTRUCT RetVal = (COPYDATASTRUCT)(Marshal.PtrToStructure(lp, typeof(COPYDATASTRUCT)));
+                COPYDATASTRUCT copyData = (COPYDATASTRUCT)(Marshal.PtrToStructure(lp, typeof(COPYDATASTRUCT)));
                 if (this.GetMessage != null)
                 {
                     // The sender's wParam is reported as MsgID. SendMessage in this class always
                     // sends 1280.
-                    this.GetMessage(new GetMessageEventArgs(wp,RetVal.lpData));
+                    this.GetMessage(new GetMessageEventArgs(wp,copyData.lpData));
                 }    
             }
 
@@ -111,7 +111,7 @@ namespace CommonHelper
             data.cbData = 1 + System.Text.Encoding.Default.GetBytes(mess).Length;//字符串长度+1
             data.lpData = mess;
 
-            SendMessage(ptr, const_sendid, 1280, ref data);
+            SendMessage(ptr, WM_COPYDATA, 1280, ref data);
         }        
 
         #region 辅助方法

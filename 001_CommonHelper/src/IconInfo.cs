@@ -62,7 +62,7 @@ namespace CommonHelper
 		public override string ToString()
 		{
 			// Labels alternate with values, giving one line with the handle, position and size.
-			object[] array = new object[10]
+			return string.Concat(new object[10]
 			{
 				GetString(768),
 				hWnd.ToString(),
@@ -74,8 +74,7 @@ namespace CommonHelper
 				Width,
 				GetString(820),
 				Height
-			};
-			return string.Concat(array);
+			});
 		}
 
 		//

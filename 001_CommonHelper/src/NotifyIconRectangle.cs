@@ -49,11 +49,11 @@ namespace CommonHelper
 			MyIcon.hWnd = WinAPI.WindowFromPoint(point);
 			// The low 16 bits of the reply are taken as the cell width and the high 16 bits as the
 			// height.
-			int num2 = SendMessage(MyIcon.hWnd, 1082, IntPtr.Zero, IntPtr.Zero);
-			MyIcon.Width = (num2 & 0xFFFF);
-			MyIcon.Height = (num2 / 65536 & 0xFFFF);
-			WinAPI.RECT RECT = default(WinAPI.RECT);
-			if (!WinAPI.GetWindowRect(MyIcon.hWnd, out RECT))
+			int buttonSize = SendMessage(MyIcon.hWnd, 1082, IntPtr.Zero, IntPtr.Zero);
+			MyIcon.Width = (buttonSize & 0xFFFF);
+			MyIcon.Height = (buttonSize / 65536 & 0xFFFF);
+			WinAPI.RECT rect = default(WinAPI.RECT);
+			if (!WinAPI.GetWindowRect(MyIcon.hWnd, out rect))
 			{
 				return;
 			}
@@ -64,8 +64,8 @@ namespace CommonHelper
 			}
 			// Integer division snaps the pointer to the start of its cell; e.g. with left 100,
 			// offset 2, width 24 and pointer 150, X is 48/24*24+102 = 150.
-			MyIcon.X = (point.X - RECT.Left - borderOffset) / MyIcon.Width * MyIcon.Width + RECT.Left + borderOffset;
-			MyIcon.Y = (point.Y - RECT.Top - borderOffset) / MyIcon.Height * MyIcon.Height + RECT.Top + borderOffset;
+			MyIcon.X = (point.X - rect.Left - borderOffset) / MyIcon.Width * MyIcon.Width + rect.Left + borderOffset;
+			MyIcon.Y = (point.Y - rect.Top - borderOffset) / MyIcon.Height * MyIcon.Height + rect.Top + borderOffset;
 		}
 	}
 }

@@ -40,17 +40,17 @@ namespace CommonHelper
         }
         private bool checkIsInstall(string nameKey, string versionKey, ref bool result)
         {
-            RegistryKey HKCU;
+            RegistryKey uninstallKey;
             //一个判断软件是否安装的函数
-            HKCU = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+            uninstallKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
             // The default registry view is searched first. On a 64-bit OS the 64-bit view is
             // searched as well, because a 32-bit process would otherwise not see entries the
             // installer wrote there.
-            if (findProduct(HKCU, nameKey, versionKey, ref result))
+            if (findProduct(uninstallKey, nameKey, versionKey, ref result))
             {
                 return true;
             }
-            HKCU.Close();
+            uninstallKey.Close();
             if (Environment.Is64BitOperatingSystem)
             {
                 RegistryKey localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
@@ -74,16 +74,16 @@ namespace CommonHelper
             string[] subNames = uninstallKey.GetSubKeyNames();
             for (int i = 0; i < subNames.Length; i++)
             {
-                RegistryKey sunKey = uninstallKey.OpenSubKey(subNames[i]);
-                object value = sunKey.GetValue("DisplayName");
+                RegistryKey subKey = uninstallKey.OpenSubKey(subNames[i]);
+                object value = subKey.GetValue("DisplayName");
                 if (value == null)
                 {
-                    sunKey.Close();
+                    subKey.Close();
                     continue;
                 }
                 if (!value.ToString().ToLower().Contains(nameKey.ToLower()))
                 {
-                    sunKey.Close();
+                    subKey.Close();
                     continue;
                 }
                 // When a product matches by name but the DisplayName lacks the version text, its
@@ -95,7 +95,7 @@ namespace CommonHelper
                 }
                 else
                 {
-                    object uninstall = sunKey.GetValue("UninstallString");
+                    object uninstall = subKey.GetValue("UninstallString");
                     if (uninstall != null)
                     {
                         Process proc = new Process();
@@ -103,7 +103,7 @@ namespace CommonHelper
                         proc.Start();
                     }
                 }
-                sunKey.Close();
+                subKey.Close();
                 return true;
             }
             return false;
@@ -220,7 +220,7 @@ namespace CommonHelper
         public event InstallVSPDHandle InstallVSPDEvent;
         public event CreatePairHnadle CreatePairEvent;
         [DllImport("vspdctl.dll", CharSet = CharSet.Ansi, SetLastError = true)]
-        static extern bool CreatePair([MarshalAs(UnmanagedType.AsAny), In] Object p0, [MarshalAs(UnmanagedType.AsAny), In] Object p1);
+        static extern bool CreatePair([MarshalAs(UnmanagedType.AsAny), In] Object port1, [MarshalAs(UnmanagedType.AsAny), In] Object port2);
         public void CreatePair(String Port1, String Port2)
         {
             new Task(() =>
@@ -243,7 +243,6 @@ namespace CommonHelper
                         }
 
                     }
-                    var te = Marshal.GetLastWin32Error();
                     // The half-second pause gives the driver time to bring the new ports up before
                     // listeners are told.
                     Thread.Sleep(500);
@@ -281,11 +280,11 @@ namespace CommonHelper
                     // Pairs are read from the registry records written by this helper and named
                     // "Port1_Port2", not from the driver itself. The key is opened for reading
                     // only. Any failure, such as a missing key, yields an empty list.
-                    RegistryKey foftwareKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE\Eltima\Virtual Serial Port Driver for Windows {0}\PortPairs", version));
-                    string[] subNames = foftwareKey.GetSubKeyNames();
+                    RegistryKey pairsKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE\Eltima\Virtual Serial Port Driver for Windows {0}\PortPairs", version));
+                    string[] subNames = pairsKey.GetSubKeyNames();
                     if (subNames.Length > 0)
                         pair.AddRange(subNames);
-                    foftwareKey.Close();
+                    pairsKey.Close();
                 }
                 catch { }
                 return pair;
@@ -337,7 +336,7 @@ namespace CommonHelper
         }
 
         [DllImport("vspdctl.dll", CharSet = CharSet.Ansi, SetLastError = true)]
-        static extern bool DeletePair(System.Text.StringBuilder p0);
+        static extern bool DeletePair(System.Text.StringBuilder port);
         [DllImport("vspdctl.dll", EntryPoint = "DeleteAll", SetLastError = true)]
         static extern bool DeleteAllPairs();
 
@@ -371,7 +370,7 @@ namespace CommonHelper
         /// <param name="SetStrictBaudrate"></param>
         /// <returns></returns>
         [DllImport("vspdctl.dll", EntryPoint = "SetStrictBaudrate", CharSet = CharSet.Ansi, SetLastError = true)]
-        static extern bool SetStrictBaudrateNative(System.Text.StringBuilder p0, bool p1);
+        static extern bool SetStrictBaudrateNative(System.Text.StringBuilder port, bool strictBaudrate);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool SetStrictBaudrate(String Port, Boolean SetStrictBaudrate)
         {
@@ -383,7 +382,7 @@ namespace CommonHelper
         /// <param name="bBreak"></param>
         /// <returns></returns>
         [DllImport("vspdctl.dll", CharSet = CharSet.Ansi, SetLastError = true)]
-        static extern bool SetBreak(System.Text.StringBuilder p0, bool p1);
+        static extern bool SetBreak(System.Text.StringBuilder port, bool bBreak);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool SetBreak(String Port, bool bBreak)
         {
@@ -399,7 +398,7 @@ namespace CommonHelper
         /// <param name="accessList"></param>
         /// <returns></returns>
         [DllImport("vspdctl.dll", CharSet = CharSet.Ansi, SetLastError = true)]
-        static extern bool SetAccessList(System.Text.StringBuilder p0, IntPtr p1, int p2);
+        static extern bool SetAccessList(System.Text.StringBuilder port, IntPtr accessList, int size);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool SetAccessList(String Port, List<ProgramAccess> accessList)
         {
@@ -430,7 +429,7 @@ namespace CommonHelper
         /// <param name="wr"></param>
         /// <returns></returns>
         [DllImport("vspdctl.dll", CharSet = CharSet.Ansi, SetLastError = true)]
-        static extern bool SetWiring(System.Text.StringBuilder p0, IntPtr p1, int p2);
+        static extern bool SetWiring(System.Text.StringBuilder port, IntPtr wiring, int size);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool SetWiring(String Port, Wiring wr)
         {
@@ -470,7 +469,7 @@ namespace CommonHelper
 
 
         [DllImport("vspdctl.dll", CharSet = CharSet.Ansi, SetLastError = true)]
-        static extern bool QueryBus(IntPtr p0, uint inSize, IntPtr p2, uint outSize);
+        static extern bool QueryBus(IntPtr inBuffer, uint inSize, IntPtr outBuffer, uint outSize);
 
         [StructLayout(LayoutKind.Sequential)]
         private class PortInfoData
@@ -644,19 +643,19 @@ namespace CommonHelper
             }
             Marshal.FreeHGlobal(inbuffer);
             int length = 0;
-            int p1Length = 0;
-            IntPtr p2 = outbuffer;
+            int nameOffset = 0;
+            IntPtr record = outbuffer;
 
             // The reply is a chain of variable-length records. Each starts with its own length,
             // and a length of 0 ends the chain. The second int is the offset within the record of
             // the port name, or 0 if the record has no name.
-            length = Marshal.ReadInt32(p2, 0);
+            length = Marshal.ReadInt32(record, 0);
             while (length != 0)
             {
-                p1Length = Marshal.ReadInt32(p2, 4);
-                if (p1Length != 0)
+                nameOffset = Marshal.ReadInt32(record, 4);
+                if (nameOffset != 0)
                 {
-                    string _port = Marshal.PtrToStringAuto((IntPtr)(uint)((int)p2 + p1Length));
+                    string _port = Marshal.PtrToStringAuto((IntPtr)(uint)((int)record + nameOffset));
                     // Each port found triggers a second driver query. Ports whose detail query
                     // fails are left out of the list instead of being added as null.
                     vspdInfo info = QueryBus(_port);
@@ -668,8 +667,8 @@ namespace CommonHelper
                 }
                 // The next record begins right after this one, at the current address plus this
                 // record's length.
-                p2 = (IntPtr)(uint)((int)p2 + length);
-                length = Marshal.ReadInt32(p2, 0);
+                record = (IntPtr)(uint)((int)record + length);
+                length = Marshal.ReadInt32(record, 0);
             }
             Marshal.FreeHGlobal(outbuffer);
             return list;

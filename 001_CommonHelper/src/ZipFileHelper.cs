@@ -36,7 +36,7 @@ namespace CommonHelper
             #endregion
 
             // The tool is expected in a WinRar folder under the application start path.
-            string file = Path.Combine((string)GlobalParams.GlobalMemory.AppStartPath, "WinRar\\winrar.exe");
+            string file = Path.Combine(GlobalParams.GlobalMemory.AppStartPath, "WinRar\\winrar.exe");
             if (!Directory.Exists(UnzipPath))
                 Directory.CreateDirectory(UnzipPath);
 

@@ -13,11 +13,10 @@ namespace CommonHelper.SingleClass
         {
             text = text.Trim();
             string newStr = "";
-            string nstr = text;
             int i = 0;
-            while (i < nstr.Length)
+            while (i < text.Length)
             {
-                char c= nstr[i];
+                char c= text[i];
 
                 switch (c)
                 {
