@@ -146,13 +146,13 @@ namespace InspireScanCode
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool ShowMsg(IntPtr _IntPtr)
+        public bool ShowMsg(IntPtr code)
         {
             bool result = true;
             string text = "";
             try
             {
-                text = Marshal.PtrToStringUni(_IntPtr);
+                text = Marshal.PtrToStringUni(code);
                 if (!string.IsNullOrWhiteSpace(text))
                 {
                     string terminator = GetResourceString(0);
