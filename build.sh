@@ -26,7 +26,7 @@ case "${1:-}" in
     ;;
   start)
     shift
-    exec xvfb-run -a mono 002_InspireScanCode/bin/Debug/net48/InspireScanCode.exe "$@"
+    exec xvfb-run -a mono InspireScanCode/bin/Debug/net48/InspireScanCode.exe "$@"
     ;;
   example)
     exec mono "examples/$2/bin/Debug/net48/$2.exe"
