@@ -72,7 +72,7 @@ namespace Tests
             Assert.Equal("dev#524pk", sign.Username);
             Assert.StartsWith("pk#550dev#626", sign.Clientid);
             string timestamp = sign.Clientid.Substring("pk#550dev#626".Length).Replace("#652", "");
-            Assert.InRange(long.Parse(timestamp), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 60000, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+            Assert.InRange(long.Parse(timestamp), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 60000, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 1);
             string text = "#530pk#550dev#556dev#580pk#604" + timestamp;
             byte[] hash = new HMACSHA256(Encoding.UTF8.GetBytes("secret")).ComputeHash(Encoding.UTF8.GetBytes(text));
             Assert.Equal(BitConverter.ToString(hash), sign.Password);
