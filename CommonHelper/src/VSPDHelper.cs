@@ -32,8 +32,7 @@ namespace CommonHelper
                     // The second argument is a substring, the wanted version, that must appear in
                     // DisplayName for a match to count as the wanted install. It does not select
                     // the registry path to search.
-                    bool isvspddriver = checkIsInstall("VSPDDriver", version, ref isInstall);
-                    return isvspddriver;
+                    return checkIsInstall("VSPDDriver", version, ref isInstall);
                 }
                 catch { return false; }
             }
