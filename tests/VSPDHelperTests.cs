@@ -91,7 +91,9 @@ namespace Tests
         {
             string dir = WelbenoTests.NewTempDir();
             string installer = Path.Combine(dir, "setup.sh");
-            File.WriteAllText(installer, "#!/bin/sh\necho \"$1\" > \"" + dir + "/args\"\ncp /bin/sleep \"" + dir + "/VSPDMonitor\"\n\"" + dir + "/VSPDMonitor\" 60 &\necho $! > \"" + dir + "/pid\"\n");
+            // The installer ends once its monitor runs, so an earlier monitor, killed but not yet reaped, is never taken for it.
+            File.WriteAllText(installer, "#!/bin/sh\necho \"$1\" > \"" + dir + "/args\"\ncp /bin/sleep \"" + dir + "/VSPDMonitor\"\n\"" + dir + "/VSPDMonitor\" 60 &\n"
+                + "until grep -q VSPDMonitor /proc/$!/comm; do sleep 0.05; done\necho $! > \"" + dir + "/pid\"\n");
             Process.Start("chmod", "+x " + installer).WaitForExit();
 
             SetDriverEntry("6.0");
